@@ -1,0 +1,20 @@
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using ELVILIA;
+using ELVILIA.HelperClasses;
+using ELVILIA.SmsSessions;
+using System.Windows.Forms;
+
+namespace ELVILIA.SmsService
+{
+    /// <summary>
+    /// Callback that sends a message to the client with this name.
+    /// </summary>
+    public delegate void OnSendSmsDelegate(string ClientName, SmsClass SmsMessage);
+
+    /// <summary>
+    /// The returned response is the answer to the incoming message.
+    /// </summary>
+    public delegate SmsResponseClass OnSmsReceivedDelegate(SmsClass SmsMessage);
+}
