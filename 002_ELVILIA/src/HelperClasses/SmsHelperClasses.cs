@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
@@ -30,7 +31,7 @@ namespace ELVILIA.HelperClasses
     }
     public enum DeliveryStatusEnum
     {
-        Sent,Failed
+        Sent,Failed,Delivered = Sent
     }
     public enum ResponseClassEnum
     {
@@ -47,6 +48,46 @@ namespace ELVILIA.HelperClasses
     public enum Constants
     {
         MaxMessageLength = 4 * 1024//in bytes=4kb
+    }
+    #endregion
+    #region sms_classes
+    [Serializable]
+    public class SmsClass
+    {
+        private string _Body = "";
+        private string _Number = "";
+        private string _ClientName = "";
+        public SmsClass() { }
+        public SmsClass(SmsClass Sms)
+        {
+            this._Body = Sms.Body;
+            this._Number = Sms.Number;
+            this._ClientName = Sms.ClientName;
+        }
+        public string Body { get { return _Body; } set { _Body = value; } }
+        public string Number { get { return _Number; } set { _Number = value; } }
+        public string ClientName { get { return _ClientName; } set { _ClientName = value; } }
+    }
+    [Serializable]
+    public class SmsResponseClass
+    {
+        private List<SmsClass> _ResponseMessages = new List<SmsClass>();
+        public void AddResponseSms(SmsClass Sms)
+        {
+            _ResponseMessages.Add(Sms);
+        }
+        public List<SmsClass> ResponseMessages { get { return _ResponseMessages; } }
+    }
+    [Serializable]
+    public class DeliveryReportClass
+    {
+        private DeliveryStatusEnum _Status;
+        public DeliveryReportClass() { }
+        public DeliveryReportClass(DeliveryReportClass Report)
+        {
+            this._Status = Report.Status;
+        }
+        public DeliveryStatusEnum Status { get { return _Status; } set { _Status = value; } }
     }
     #endregion
 }
