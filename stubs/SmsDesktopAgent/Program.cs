@@ -33,9 +33,9 @@ namespace SmsDesktopAgent
             {
                 Console.WriteLine("sms from {0} to {1}: {2}", Name, Sms.Number, Sms.Body);
             };
-            // The published object lives as long as the agent; pinging the clients keeps their
-            // callback objects alive and drops the ones that are gone.
-            LifetimeServices.LeaseTime = TimeSpan.Zero;
+            // The published object outlives idle spells (a lease of a year); pinging the clients keeps
+            // their callback objects alive and drops the ones that are gone.
+            LifetimeServices.LeaseTime = TimeSpan.FromDays(365);
             RemotingServices.Marshal(Publisher, "ObsaFen.rem");
             Timer refresh = new Timer(delegate { Publisher.IsClientConnected(); }, null, 60000, 60000);
             Console.WriteLine("SMS agent stand-in at ipc://ObsaFen/ObsaFen.rem");
