@@ -3,7 +3,9 @@ using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization.Formatters;
+using System.Threading;
 using ELVILIA.HelperClasses;
 using ELVILIA.SmsService;
 using Hello_World;
@@ -16,11 +18,15 @@ namespace ELVILIA.Tests
     public class AgentFixture : IDisposable
     {
         public readonly SmsPublishClass Agent = new SmsPublishClass();
-        public readonly Form1 HelloWorld;
+        public Form1 HelloWorld;
         private readonly IpcChannel _Channel;
 
         public AgentFixture()
         {
+            // Leases of a second stand for the default five minutes.
+            LifetimeServices.LeaseTime = TimeSpan.FromSeconds(1);
+            LifetimeServices.RenewOnCallTime = TimeSpan.FromSeconds(1);
+            LifetimeServices.LeaseManagerPollTime = TimeSpan.FromMilliseconds(100);
             BinaryServerFormatterSinkProvider serverProv = new BinaryServerFormatterSinkProvider();
             serverProv.TypeFilterLevel = TypeFilterLevel.Full;
             Hashtable Properties = new Hashtable();
@@ -34,8 +40,8 @@ namespace ELVILIA.Tests
 
         public void Dispose()
         {
+            HelloWorld.SmsService.Dispose();
             HelloWorld.Dispose();
-            Agent.DisposeClient("Hello_World");
             RemotingServices.Disconnect(Agent);
             ChannelServices.UnregisterChannel(_Channel);
         }
@@ -44,11 +50,13 @@ namespace ELVILIA.Tests
     [Collection("Publisher")]
     public class SmsServiceClassTests : IClassFixture<AgentFixture>
     {
+        private readonly AgentFixture _Fixture;
         private readonly SmsPublishClass _Agent;
         private readonly SmsServiceClass _Service;
 
         public SmsServiceClassTests(AgentFixture Fixture)
         {
+            _Fixture = Fixture;
             _Agent = Fixture.Agent;
             _Service = Fixture.HelloWorld.SmsService;
         }
@@ -65,6 +73,20 @@ namespace ELVILIA.Tests
             Assert.Equal("Your Response", reply.Body);
             Assert.Equal("+15550001", reply.Number);
             Assert.Equal("Hello_World", reply.ClientName);
+        }
+
+        [Fact]
+        public void HelloWorldAndTheAgentStillAnswerAfterAnIdleSpell()
+        {
+            // The agent reaches Hello_World's callback object by its URL, as it does from its own process.
+            MarshalByRefObject sink = (MarshalByRefObject)SmsPublishClass._ClientList.Find(c => c.ClientName == "Hello_World").SmsReceivedDelegate.Target;
+            CallbackSinkClass agentSide = (CallbackSinkClass)Activator.GetObject(typeof(CallbackSinkClass), "ipc://Hello_World/" + RemotingServices.GetObjectUri(sink));
+            SmsClass sms = new SmsClass();
+            sms.Number = "+15550001";
+            Thread.Sleep(2500);
+
+            Assert.Equal("Your Response", Assert.Single(agentSide.HandleSmsReceived(sms).ResponseMessages).Body);
+            _Service.SendSms(sms);
         }
 
         [Fact]
@@ -103,6 +125,18 @@ namespace ELVILIA.Tests
             Assert.True(_Service.IsConnected);
             _Agent.IsConnected = false;
             Assert.False(_Service.IsConnected);
+        }
+
+        [Fact]
+        public void HelloWorldCanStartAgainOnceTheFirstServiceIsDisposed()
+        {
+            _Service.Dispose();
+            Assert.DoesNotContain(SmsPublishClass._ClientList, c => c.ClientName == "Hello_World");
+            new SmsServiceClass("Hello_World").Dispose();
+
+            _Fixture.HelloWorld.Dispose();
+            _Fixture.HelloWorld = new Form1();
+            Assert.Contains(SmsPublishClass._ClientList, c => c.ClientName == "Hello_World");
         }
 
         [Fact]

@@ -57,6 +57,10 @@ namespace ELVILIA.Tests
             });
 
             Assert.Equal("hello3", session.CallSessionDelegate(incoming).ResponseMessages[0].Body);
+
+            SmsSession copy = new SmsSession(session);
+            Assert.False(copy.IsDeleted);
+            Assert.Equal("hello3", copy.CallSessionDelegate(incoming).ResponseMessages[0].Body);
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
-using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
 using ELVILIA.HelperClasses;
@@ -33,11 +32,7 @@ namespace SmsDesktopAgent
             {
                 Console.WriteLine("sms from {0} to {1}: {2}", Name, Sms.Number, Sms.Body);
             };
-            // The published object outlives idle spells (a lease of a year); pinging the clients keeps
-            // their callback objects alive and drops the ones that are gone.
-            LifetimeServices.LeaseTime = TimeSpan.FromDays(365);
             RemotingServices.Marshal(Publisher, "ObsaFen.rem");
-            Timer refresh = new Timer(delegate { Publisher.IsClientConnected(); }, null, 60000, 60000);
             Console.WriteLine("SMS agent stand-in at ipc://ObsaFen/ObsaFen.rem");
 
             string line;
@@ -65,7 +60,6 @@ namespace SmsDesktopAgent
             }
             // No more input (started with no console): go on serving until stopped.
             Thread.Sleep(Timeout.Infinite);
-            GC.KeepAlive(refresh);
         }
     }
 }

@@ -66,6 +66,12 @@ namespace ELVILIA.SmsService
         {
         }
 
+        // No lease: the object stays reachable however long the clients stay idle.
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         public string ServerName { get { return _ServerName; } }
 
         #region Server_Subscriber_Client_Feeds
@@ -341,6 +347,12 @@ namespace ELVILIA.SmsService
         {
         }
 
+        // No lease: the agent can call back however long the client stays idle.
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         #region oneway methods
         //the callback method
         [OneWay()]
@@ -373,7 +385,7 @@ namespace ELVILIA.SmsService
     }
     
 
-    public class SmsServiceClass
+    public class SmsServiceClass : IDisposable
     {
         private string _SubscriberName = "";
         private IpcChannel ipcChannel = null;
@@ -400,7 +412,7 @@ namespace ELVILIA.SmsService
                     ProcessFullPath = (string)rk.GetValue("applicationpath", String.Empty);
                     WorkingDir = (string)rk.GetValue("workingdirectory", String.Empty);
                 }
-                if (ProcessFullPath != null)
+                if (!String.IsNullOrEmpty(ProcessFullPath))
                 {
                     Process[] processList = Process.GetProcesses();
                     bool processfound = false;
@@ -417,9 +429,10 @@ namespace ELVILIA.SmsService
                         p = new Process();
                         p.StartInfo.FileName = ProcessFullPath;
                         p.StartInfo.WorkingDirectory = WorkingDir;
+                        p.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
                         p.Start();
                         p.WaitForInputIdle();
-                        p.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
+                        p.Dispose();
                         System.Windows.Forms.Application.DoEvents();
                         Thread.Sleep(5000);
                     }
@@ -523,6 +536,13 @@ namespace ELVILIA.SmsService
 
         ~SmsServiceClass()
         {
+            Dispose();
+        }
+
+        // Leaves the agent's client list and releases the channel, so that a new instance can take its place.
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
             try
             {
                 if (Publisher != null)

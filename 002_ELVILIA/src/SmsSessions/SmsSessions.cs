@@ -128,7 +128,9 @@ namespace ELVILIA.SmsSessions
             _SmsSessionContacts = new List<SmsSessionContact>(SessionItem.SessionContacts);
             _sessionStartTime = SessionItem.SessionStartTime;
             _isDeleted = SessionItem.IsDeleted;
-            SessionDelegate = null;
+            _timeInterval = SessionItem.TimeInterval;
+            _sessionData = SessionItem.SessionUserData;
+            SessionDelegate = SessionItem.SessionDelegate;
         }
         public void AttachSessionDelegate(SmsSessionDelegate FunctionName)
         {
