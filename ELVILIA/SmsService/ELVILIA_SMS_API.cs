@@ -106,8 +106,7 @@ namespace ELVILIA.SmsService
         {
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
-                if (tmp.ClientName == ClientName)
+                if (_ClientList[i].ClientName == ClientName)
                     return false;
             }
             ClientClass NewClient = new ClientClass();
@@ -124,7 +123,7 @@ namespace ELVILIA.SmsService
             ClientClass NewClient = null;
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                NewClient = (ClientClass)_ClientList[i];
+                NewClient = _ClientList[i];
                 if (NewClient.ClientName == __ClientName)
                 {
                     try
@@ -169,10 +168,10 @@ namespace ELVILIA.SmsService
         {
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
-                if (tmp.ClientName == ClientName)
+                ClientClass Client = _ClientList[i];
+                if (Client.ClientName == ClientName)
                 {
-                    tmp.SmsReceivedDelegate = del;
+                    Client.SmsReceivedDelegate = del;
                     return true;
                 }
             }
@@ -184,10 +183,10 @@ namespace ELVILIA.SmsService
             {
                 try
                 {
-                    ClientClass tmp = _ClientList[i];
-                    if (tmp.ClientName == ClientName)
+                    ClientClass Client = _ClientList[i];
+                    if (Client.ClientName == ClientName)
                     {
-                        tmp.MessageReceivedDelegate = del;
+                        Client.MessageReceivedDelegate = del;
                         return true;
                     }
                 }
@@ -203,10 +202,10 @@ namespace ELVILIA.SmsService
             {
                 try
                 {
-                    ClientClass tmp = _ClientList[i];
-                    if (tmp.ClientName == ClientName)
+                    ClientClass Client = _ClientList[i];
+                    if (Client.ClientName == ClientName)
                     {
-                        tmp.DeliveryReportDelegate = del;
+                        Client.DeliveryReportDelegate = del;
                         return true;
                     }
                 }
@@ -218,25 +217,25 @@ namespace ELVILIA.SmsService
         }
         public bool IsClientConnected()
         {
-            bool flag = true;
+            bool AllConnected = true;
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
-                if (tmp.IsClientConnected != null)
+                ClientClass Client = _ClientList[i];
+                if (Client.IsClientConnected != null)
                 {
                     try
                     {
-                        tmp.IsClientConnected();
+                        Client.IsClientConnected();
                     }
                     catch
                     {
-                        DisposeClient(tmp.ClientName);
+                        DisposeClient(Client.ClientName);
                         i--;
-                        flag = false;
+                        AllConnected = false;
                     }
                 }
             }
-            return flag;
+            return AllConnected;
         }
 
         public ELVILIA.HelperClasses.SmsResponseClass Server2Client_SmsReceived(string ClientName, ELVILIA.HelperClasses.SmsClass Message, bool IncludeClient)
@@ -244,20 +243,20 @@ namespace ELVILIA.SmsService
             ELVILIA.HelperClasses.SmsResponseClass ResponseCollection = new ELVILIA.HelperClasses.SmsResponseClass();
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
+                ClientClass Client = _ClientList[i];
                 ELVILIA.HelperClasses.SmsResponseClass Response = null;
                 try
                 {
                     if (IncludeClient)
                     {
-                        if ((tmp.ClientName == ClientName || ClientName == "*") && tmp.SmsReceivedDelegate != null)
+                        if ((Client.ClientName == ClientName || ClientName == "*") && Client.SmsReceivedDelegate != null)
                         {
-                            Response = tmp.SmsReceivedDelegate(new ELVILIA.HelperClasses.SmsClass(Message));
+                            Response = Client.SmsReceivedDelegate(new ELVILIA.HelperClasses.SmsClass(Message));
                             if (Response != null)
                             {
                                 for (int j = 0; j < Response.ResponseMessages.Count; j++)
                                 {
-                                    Response.ResponseMessages[j].ClientName = tmp.ClientName;
+                                    Response.ResponseMessages[j].ClientName = Client.ClientName;
                                     ResponseCollection.AddResponseSms(Response.ResponseMessages[j]);
                                 }
                             }
@@ -265,14 +264,14 @@ namespace ELVILIA.SmsService
                     }
                     else
                     {
-                        if (tmp.ClientName != ClientName && tmp.SmsReceivedDelegate != null)
+                        if (Client.ClientName != ClientName && Client.SmsReceivedDelegate != null)
                         {
-                            Response = tmp.SmsReceivedDelegate(new ELVILIA.HelperClasses.SmsClass(Message));
+                            Response = Client.SmsReceivedDelegate(new ELVILIA.HelperClasses.SmsClass(Message));
                             if (Response != null)
                             {
                                 for (int j = 0; j < Response.ResponseMessages.Count; j++)
                                 {
-                                    Response.ResponseMessages[j].ClientName = tmp.ClientName;
+                                    Response.ResponseMessages[j].ClientName = Client.ClientName;
                                     ResponseCollection.AddResponseSms(Response.ResponseMessages[j]);
                                 }
                             }
@@ -289,18 +288,18 @@ namespace ELVILIA.SmsService
         {
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
+                ClientClass Client = _ClientList[i];
                 try
                 {
                     if (IncludeClient)
                     {
-                        if ((tmp.ClientName == ClientName || ClientName == "*") && tmp.DeliveryReportDelegate != null)
-                            tmp.DeliveryReportDelegate(new ELVILIA.HelperClasses.DeliveryReportClass(Report));
+                        if ((Client.ClientName == ClientName || ClientName == "*") && Client.DeliveryReportDelegate != null)
+                            Client.DeliveryReportDelegate(new ELVILIA.HelperClasses.DeliveryReportClass(Report));
                     }
                     else
                     {
-                        if (tmp.ClientName != ClientName && tmp.DeliveryReportDelegate != null)
-                            tmp.DeliveryReportDelegate(new ELVILIA.HelperClasses.DeliveryReportClass(Report));
+                        if (Client.ClientName != ClientName && Client.DeliveryReportDelegate != null)
+                            Client.DeliveryReportDelegate(new ELVILIA.HelperClasses.DeliveryReportClass(Report));
                     }
                 }
                 catch
@@ -312,18 +311,18 @@ namespace ELVILIA.SmsService
         {
             for (int i = 0; i < _ClientList.Count; i++)
             {
-                ClientClass tmp = _ClientList[i];
+                ClientClass Client = _ClientList[i];
                 try
                 {
                     if (IncludeClient)
                     {
-                        if ((tmp.ClientName == ClientName || ClientName == "*") && tmp.MessageReceivedDelegate != null)
-                            tmp.MessageReceivedDelegate(Message);
+                        if ((Client.ClientName == ClientName || ClientName == "*") && Client.MessageReceivedDelegate != null)
+                            Client.MessageReceivedDelegate(Message);
                     }
                     else
                     {
-                        if (tmp.ClientName != ClientName && tmp.MessageReceivedDelegate != null)
-                            tmp.MessageReceivedDelegate(Message);
+                        if (Client.ClientName != ClientName && Client.MessageReceivedDelegate != null)
+                            Client.MessageReceivedDelegate(Message);
                     }
                 }
                 catch
@@ -471,13 +470,11 @@ namespace ELVILIA.SmsService
                 CallBackSink.IsClientConnected += new IsClientConnectedDelegate(CallBackSink_IsClientConnected);
                 try
                 {
-                    bool flag;
-                    flag = Publisher.RegisterClient(_SubscriberName
+                    if (!Publisher.RegisterClient(_SubscriberName
                             , new OnMessageReceivedDelegate(CallBackSink.HandleMessageReceived)
                             , new OnSmsReceivedDelegate(CallBackSink.HandleSmsReceived)
                             , new OnDeliveryReportDelegate(CallBackSink.HandleDeliveryReportReceived)
-                            , new IsClientConnectedDelegate(CallBackSink.HandleIsClientConnected));
-                    if (!flag)
+                            , new IsClientConnectedDelegate(CallBackSink.HandleIsClientConnected)))
                         throw new Exception("Error:Unable to register service name");
                     Publisher.Client2Server_Connected(SubscriberName);
                 }
