@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace ELVILIA.SmsService
 {
     /// <summary>
-    /// Callback that sends a message to the client with this name.
+    /// The agent's event for an SMS that the client with this name sends.
     /// </summary>
     public delegate void OnSendSmsDelegate(string ClientName, SmsClass SmsMessage);
 
